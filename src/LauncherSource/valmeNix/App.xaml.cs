@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace valmeNix;
+
+public partial class App : Application
+{
+}
