@@ -110,6 +110,7 @@ public partial class MainWindow : Window
                     FlyffProgressText.Text = (total is > 0 ? $"{pct:F1} % — " : "") + $"{received / 1048576.0:F0} Mio — {speed:F1} Mio/s";
                 }
             }
+            output.Close();
             if (total is not null && received != total.Value) throw new IOException("Téléchargement incomplet.");
 
             FlyffStatus.Text = "Installation en cours…";
