@@ -68,7 +68,7 @@ public partial class MainWindow : Window
                 Process.Start(new ProcessStartInfo(flyffExe!)
                 {
                     Arguments = "Sunkist", UseShellExecute = true,
-                    WorkingDirectory = Path.GetDirectoryName(flyffExe!)!
+                    WorkingDirectory = Path.GetDirectoryName(flyffExe)!
                 });
             }
             catch (Exception ex) { MessageBox.Show("Impossible de démarrer FlyFF : " + ex.Message); }
